@@ -11,8 +11,9 @@ namespace JALLEFEN
     internal sealed class RemoteApi
     {
         /// <summary>
-        /// The program calls only this fixed endpoint, and AllowAutoRedirect is off, so the bearer
-        /// token is never sent anywhere else.
+        /// The program calls only this fixed endpoint, or the one in the environment variable
+        /// JALLEFEN_ENDPOINT when that is set, and AllowAutoRedirect is off, so the bearer token is
+        /// never sent anywhere else.
         /// </summary>
         private const string Endpoint = "https://diagnostics.example/functions/v1/diag-remoto-v91";
 
@@ -36,7 +37,7 @@ namespace JALLEFEN
             // such as accented Portuguese labels reaches it sooner than the string length
             // suggests.
             if (bytes.Length > 12000) throw new InvalidOperationException("Resultado excede o limite de envio.");
-            var req = (HttpWebRequest)WebRequest.Create(Endpoint);
+            var req = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("JALLEFEN_ENDPOINT") ?? Endpoint);
             req.Method = "POST";
             req.ContentType = "application/json";
             req.Accept = "application/json";
