@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using JALLEFEN;
@@ -12,13 +11,13 @@ using Xunit;
 
 public sealed class Endpoint : IDisposable
 {
-    public static readonly string Consult = new string('1', 64), Run = new string('2', 64), Send = new string('3', 64), Clear = new string('4', 64), Unknown = new string('5', 64), Outdated = new string('6', 64);
+    public static readonly string Consult = new string('1', 64), Run = new string('2', 64), Send = new string('3', 64), Clear = new string('4', 64), Unknown = new string('5', 64), Outdated = new string('6', 64), Close = new string('7', 64);
     readonly Process server;
     public Endpoint()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
         string prefix = "http://127.0.0.1:" + port + "/";
-        server = Process.Start(new ProcessStartInfo("mono", "Server.exe " + prefix + " " + Consult + "=sistema,memoria " + Run + "=memoria,armazenamento " + Send + "=memoria " + Clear + "=memoria " + Outdated + "=memoria,gps") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true });
+        server = Process.Start(new ProcessStartInfo("mono", "Server.exe " + prefix + " " + Consult + "=sistema,memoria " + Run + "=memoria,armazenamento " + Send + "=memoria " + Clear + "=memoria " + Outdated + "=memoria,gps " + Close + "=memoria") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true });
         server.StandardOutput.ReadLine();
         Environment.SetEnvironmentVariable("JALLEFEN_ENDPOINT", prefix);
     }
@@ -47,6 +46,17 @@ public class EndpointTests : IClassFixture<Endpoint>
     static string Consult(ClientForm form, string code) { Find<TextBox>(form).Text = code; return Click(form, "Consultar código"); }
     static string Run(ClientForm form, string code) { Consult(form, code); Find<CheckBox>(form).Checked = true; return Click(form, "Executar testes"); }
     static string Preview(ClientForm form) { return form.Controls[0].Controls[5].Controls[1].Text; }
+    // Answers each message box opened during the action, and returns their captions.
+    static List<string> Answer(ClientForm form, DialogResult answer, Action action)
+    {
+        var asked = new List<string>();
+        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += (s, e) => { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form && f.DialogResult == DialogResult.None).ToList()) { asked.Add(box.Text); box.DialogResult = answer; } };
+            timer.Start(); action();
+        }
+        return asked;
+    }
     static string Refusal(Action call) { return Assert.Throws<InvalidOperationException>(call).Message; }
 
     [Fact]
@@ -73,13 +83,13 @@ public class EndpointTests : IClassFixture<Endpoint>
     }
 
     [Fact]
-    public void SendIsReceivedAndTheRequestThenCountsAsFinished()
+    public void SendAfterConfirmationIsReceivedAndTheRequestThenCountsAsFinished()
     {
         using (var form = Open())
         {
-            Run(form, Endpoint.Send);
-            var results = (Dictionary<string, object>)typeof(ClientForm).GetField("result", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            Assert.Equal("recebida", RemoteApi.Call(Endpoint.Send, "enviar", results)["status"]);
+            Run(form, Endpoint.Send); string state = null;
+            Assert.Equal(new[] { "Confirmar envio", "JALLEFEN" }, Answer(form, DialogResult.Yes, () => state = Click(form, "Autorizar envio dos resultados")));
+            Assert.Equal("Resultados recebidos pela JALLEFEN. Você já pode fechar o aplicativo.", state);
         }
         using (var form = Open()) Assert.Equal("Esta solicitação já recebeu resultados.", Consult(form, Endpoint.Send));
     }
@@ -92,6 +102,16 @@ public class EndpointTests : IClassFixture<Endpoint>
             Run(form, Endpoint.Clear);
             Find<Button>(form, "Limpar").PerformClick();
             Assert.Equal("", Find<TextBox>(form).Text); Assert.Empty(Find<ListBox>(form).Items); Assert.Equal("", Preview(form));
+        }
+    }
+
+    [Fact]
+    public void ClosingWithUnsentResultsAsksFirstAndStaysOpenOnNo()
+    {
+        using (var form = Open())
+        {
+            Run(form, Endpoint.Close);
+            Assert.Equal(new[] { "Descartar" }, Answer(form, DialogResult.No, form.Close)); Assert.True(form.Visible);
         }
     }
 
