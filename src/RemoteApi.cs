@@ -11,7 +11,7 @@ namespace JALLEFEN
     internal sealed class RemoteApi
     {
         /// <summary>
-        /// The program calls only this fixed endpoint, or the one in the environment variable
+        /// The program calls only this endpoint, or the one in the environment variable
         /// JALLEFEN_ENDPOINT when that is set, and AllowAutoRedirect is off, so the bearer token is
         /// never sent anywhere else.
         /// </summary>
