@@ -178,9 +178,9 @@ namespace JALLEFEN
             {
                 // Closing is always refused while busy; during a run the user may request
                 // cancellation, and the form stays open until the run unwinds and the next close
-                // attempt succeeds.
+                // attempt succeeds. A run that ends while the question is open leaves nothing to cancel.
                 e.Cancel=true;
-                if(cancellation!=null&&MessageBox.Show(this,"Cancelar a coleta em andamento? Nenhuma métrica será enviada.","Cancelar",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)cancellation.Cancel();
+                if(cancellation!=null&&MessageBox.Show(this,"Cancelar a coleta em andamento? Nenhuma métrica será enviada.","Cancelar",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)cancellation?.Cancel();
                 else if(cancellation==null)MessageBox.Show(this,"Uma comunicação está em andamento. Aguarde a confirmação antes de fechar.");
             }
             else if(result!=null&&!finished&&MessageBox.Show(this,"Fechar e descartar os resultados não enviados?","Descartar",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) e.Cancel=true;
