@@ -35,13 +35,14 @@ namespace JALLEFEN.Stubs
                     {
                         var payload = (Dictionary<string, object>)js.DeserializeObject(body); object action, consent, sent;
                         payload.TryGetValue("acao", out action); payload.TryGetValue("consentimento", out consent); payload.TryGetValue("resultado", out sent);
-                        var results = sent as Dictionary<string, object>;
-                        if ((string)action == "consultar") { }
-                        else if ((string)action == "consentir") status = r.Status == "recebida" ? 403 : true.Equals(consent) ? 200 : 400;
-                        else if ((string)action == "enviar") status = r.Status == "em_execucao" && results != null && results.Count == r.Tests.Length && r.Tests.All(results.ContainsKey) ? 200 : 403;
-                        else status = 400;
-                        if (status == 200 && (string)action == "consentir") r.Status = "em_execucao";
-                        if (status == 200 && (string)action == "enviar") { r.Status = "recebida"; Console.WriteLine("Resultados recebidos para " + auth.Substring(7) + ":" + Environment.NewLine + js.Serialize(results)); }
+                        var results = sent as Dictionary<string, object>; string act = action as string;
+                        if (act == "consentir") { status = r.Status == "recebida" ? 403 : true.Equals(consent) ? 200 : 400; if (status == 200) r.Status = "em_execucao"; }
+                        else if (act == "enviar")
+                        {
+                            status = r.Status == "em_execucao" && results != null && results.Count == r.Tests.Length && r.Tests.All(results.ContainsKey) ? 200 : 403;
+                            if (status == 200) { r.Status = "recebida"; Console.WriteLine("Resultados recebidos para " + auth.Substring(7) + ":" + Environment.NewLine + js.Serialize(results)); }
+                        }
+                        else if (act != "consultar") status = 400;
                     }
                 }
                 catch (Exception) { status = 400; }

@@ -44,9 +44,9 @@ namespace System.Management
 
         static IEnumerable<Dictionary<string, object>> Rows(string source)
         {
-            var memory = File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(p => p[0], p => ulong.Parse(p[1].Trim().Split(' ')[0]));
             if (source == @"root\cimv2:win32_operatingsystem")
             {
+                var memory = MemInfo();
                 string[] release = SysFs.Read("/proc/sys/kernel/osrelease").Split('-')[0].Split('.');
                 var boot = DateTimeOffset.FromUnixTimeSeconds(long.Parse(File.ReadAllLines("/proc/stat").First(l => l.StartsWith("btime ")).Substring(6))).ToLocalTime();
                 int offset = (int)boot.Offset.TotalMinutes;
@@ -55,7 +55,7 @@ namespace System.Management
                     { "LastBootUpTime", boot.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".000000" + (offset < 0 ? "-" : "+") + Math.Abs(offset).ToString("000") },
                     { "TotalVisibleMemorySize", memory["MemTotal"] }, { "FreePhysicalMemory", memory["MemAvailable"] } } };
             }
-            if (source == @"root\cimv2:win32_computersystem") return new[] { new Dictionary<string, object> { { "TotalPhysicalMemory", memory["MemTotal"] * 1024 } } };
+            if (source == @"root\cimv2:win32_computersystem") return new[] { new Dictionary<string, object> { { "TotalPhysicalMemory", MemInfo()["MemTotal"] * 1024 } } };
             if (source == @"root\cimv2:win32_processor")
             {
                 var processors = File.ReadAllText("/proc/cpuinfo").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries)
@@ -84,6 +84,9 @@ namespace System.Management
             }
             throw new NotSupportedException("WMI: namespace ou classe inexistente (" + source + ").");
         }
+
+        /// <summary>/proc/meminfo's values, in KiB.</summary>
+        static Dictionary<string, ulong> MemInfo() { return File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(p => p[0], p => ulong.Parse(p[1].Trim().Split(' ')[0])); }
     }
 
     public static class ManagementDateTimeConverter
