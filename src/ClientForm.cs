@@ -21,7 +21,7 @@ namespace JALLEFEN
             try{using(var s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.ico"))if(s!=null)Icon=new Icon(s);}catch{}
             // Row 5 (the results preview) takes all remaining height; every other row sizes to its
             // content.
-            var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=8,Padding=new Padding(20),AutoScroll=true};root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));for(int i=0;i<8;i++)root.RowStyles.Add(new RowStyle(i==5?SizeType.Percent:SizeType.AutoSize,i==5?100:0));Controls.Add(root);
+            var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=8,Padding=new Padding(20),AutoScroll=true};root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));for(int i=0;i<root.RowCount;i++)root.RowStyles.Add(new RowStyle(i==5?SizeType.Percent:SizeType.AutoSize,i==5?100:0));Controls.Add(root);
             var header=new Panel{Height=83,Dock=DockStyle.Top,BackColor=Ink,Margin=new Padding(0,0,0,12)};
             var logo=new PictureBox{Location=new Point(12,10),Size=new Size(62,62),SizeMode=PictureBoxSizeMode.Zoom};
             // The image is copied into a new Bitmap because an Image from a stream needs that
@@ -79,7 +79,7 @@ namespace JALLEFEN
         /// Rejects a missing, empty or longer-than-seven list and any key unknown to Probes;
         /// duplicates are dropped, so the returned list may be shorter than the server's array.
         /// </summary>
-        List<string>ParseTests(Dictionary<string,object>response){object raw;if(!response.TryGetValue("testes",out raw))throw new InvalidOperationException("O servidor não informou os testes.");object[]items=raw as object[];if(items==null||items.Length==0||items.Length>7)throw new InvalidOperationException("Lista de testes inválida.");var list=new List<string>();foreach(object item in items){string key=item as string;if(key==null||!Probes.Names.ContainsKey(key))throw new InvalidOperationException("Teste desconhecido. Atualize o aplicativo.");if(!list.Contains(key))list.Add(key);}return list;}
+        List<string>ParseTests(Dictionary<string,object>response){object raw;if(!response.TryGetValue("testes",out raw))throw new InvalidOperationException("O servidor não informou os testes.");object[]items=raw as object[];if(items==null||items.Length==0||items.Length>Probes.Names.Count)throw new InvalidOperationException("Lista de testes inválida.");var list=new List<string>();foreach(object item in items){string key=item as string;if(key==null||!Probes.Names.ContainsKey(key))throw new InvalidOperationException("Teste desconhecido. Atualize o aplicativo.");if(!list.Contains(key))list.Add(key);}return list;}
 
         async Task Consult()
         {
